@@ -628,7 +628,7 @@ namespace SOLNOTEC.Devices
                     }
                 }
 
-                if (values == null) { discoveryWait = 10; return; }
+                if (values == null) discoveryWait = 10;
             }
             else
             {
