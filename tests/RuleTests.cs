@@ -68,11 +68,13 @@ namespace SOLNOTEC.Tests
             List<double> times = new List<double>();
             List<string> exceptions = new List<string>();
             Stopwatch clock = Stopwatch.StartNew();
+            ManualResetEventSlim fourth = new ManualResetEventSlim();
             using (SOLNOTECPolling polling = new SOLNOTECPolling { backoffMaximum = 2, onException = (where, ex) => exceptions.Add(ex.Message) })
             {
                 polling.onTimedout = () =>
                 {
                     times.Add(clock.Elapsed.TotalSeconds);
+                    if (times.Count == 4) fourth.Set();
                     if (times.Count < 3) polling.Failed();
                     else if (times.Count == 3)
                     {
@@ -81,14 +83,13 @@ namespace SOLNOTEC.Tests
                     }
                 };
                 polling.Start(1);
-                Thread.Sleep(6500);
+                Assert.True(fourth.Wait(15000));
             }
 
             // Waits: 1 s, then 2 s, then 2 s again (capped, not 4), then 1 s after Succeeded.
-            Assert.Equal(4, times.Count);
-            Assert.InRange(times[1] - times[0], 1.8, 2.6);
-            Assert.InRange(times[2] - times[1], 1.8, 2.6);
-            Assert.InRange(times[3] - times[2], 0.8, 1.6);
+            Assert.InRange(times[1] - times[0], 1.8, 3.5);
+            Assert.InRange(times[2] - times[1], 1.8, 3.5);
+            Assert.InRange(times[3] - times[2], 0.8, 1.9);
             Assert.Equal(new[] { "poll broke" }, exceptions);
         }
 

@@ -79,6 +79,7 @@ namespace GXStandIn
             }
             catch (SocketException) { }
             catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }
         }
 
         private void serve(TcpClient client)
