@@ -2,6 +2,7 @@
  * The driver's jobs, each run through SOLNOTECVictron against the GX stand-in.
  */
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
@@ -87,6 +88,16 @@ namespace SOLNOTEC.Tests
                 Assert.StartsWith("error Victron GX could not be set to Off", events[0]);
                 Assert.Equal("update Victron Inverter True", events[1]);
                 Assert.Equal(VictronInverter.cChargerOnly, inverter.Mode);
+
+                // A re-link that finds no VE.Bus unit keeps the inverter but writes no mode to unit 0.
+                using (GX noInverter = new GX(line => !line.StartsWith("228 ")))
+                {
+                    StringWriter log = new StringWriter();
+                    noInverter.server.log = log;
+                    gx.victron.Link("127.0.0.1", noInverter.server.Port);
+                    Assert.False(gx.victron.setMode(VictronInverter.cOff));
+                    Assert.DoesNotContain("write", log.ToString());
+                }
             }
         }
 

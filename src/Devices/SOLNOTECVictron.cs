@@ -345,14 +345,15 @@ namespace SOLNOTEC.Devices
         public bool setMode(int mode)
         {
             // Writes mode to holding register 33 on the VE.Bus unit over a fresh connection. It
-            // needs an inverter, which exists only once a unit has answered, and accepts only
-            // cChargerOnly to cOff (1 to 4); anything else returns false with no write.
+            // needs an inverter on a known unit, which a re-link forgets until a poll finds it
+            // again, and accepts only cChargerOnly to cOff (1 to 4); anything else returns false
+            // with no write.
             onConsole?.Invoke("==========  setMode(" + mode + ")");
 
             try
             {
                 VictronInverter device = Inverter;
-                if (device == null || mode < VictronInverter.cChargerOnly || mode > VictronInverter.cOff)
+                if (device == null || VEBusUnit == 0 || mode < VictronInverter.cChargerOnly || mode > VictronInverter.cOff)
                     return false;
 
                 bool written;

@@ -163,9 +163,9 @@ namespace SOLNOTEC.Devices
             ushort newState = values[28];
             ushort newError = values[29];
 
+            bool forced = System.Threading.Interlocked.Exchange(ref forceUpdate, false);
             bool changed = applyMode((int)values[30]) | (State != newState || Error != newError
-                || OutputPower != power || forceUpdate);
-            forceUpdate = false;
+                || OutputPower != power || forced);
 
             state = newState;
             error = newError;
