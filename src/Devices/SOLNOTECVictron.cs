@@ -47,7 +47,7 @@ namespace SOLNOTEC.Devices
         /// </summary>
         public byte VEBusUnit { get { return veBusUnit; } private set { veBusUnit = value; } }
 
-        private string name = "Victron Energy";
+        private string name = cManufacturer;
         public string Name { get { return name; } private set { name = value; } }
 
         public Action<SOLNOTECVictron> onStatus;
@@ -266,7 +266,7 @@ namespace SOLNOTEC.Devices
 
                     if (values != null) return true;
 
-                    return (refused) ? (bool?)false : null;
+                    return (refused) ? false : null;
                 }
             }
             catch (Exception ex)

@@ -138,7 +138,7 @@ namespace SOLNOTEC.Devices
             // -1 and isOn true.
             onConsole?.Invoke("==========  applyMode(" + newMode + ")");
 
-            bool changed = !(Mode == newMode);
+            bool changed = Mode != newMode;
             Mode = newMode;
 
             // current is the position in cModes (-1 if the mode is not in it).
@@ -154,7 +154,7 @@ namespace SOLNOTEC.Devices
             // 32767 give 1500 - 100 + 0 = 1400. Slots 28, 29 and 30 give state, error and mode.
             // applyMode runs first so mode, current and isOn follow every poll, and the
             // comparisons use the old values before the fields are overwritten.
-            onConsole?.Invoke("" + ID);
+            onConsole?.Invoke(ID);
 
             double power = 0;
             for (int i = 20; i < 23; i++)
@@ -164,7 +164,7 @@ namespace SOLNOTEC.Devices
             ushort newError = values[29];
 
             bool forced = System.Threading.Interlocked.Exchange(ref forceUpdate, false);
-            bool changed = applyMode((int)values[30]) | (State != newState || Error != newError
+            bool changed = applyMode(values[30]) | (State != newState || Error != newError
                 || OutputPower != power || forced);
 
             state = newState;

@@ -51,7 +51,7 @@ namespace GXStandIn
             lock (registers)
             {
                 units.Add(unit);
-                registers[key(unit, address)] = (ushort)(short)value;
+                registers[key(unit, address)] = (ushort)value;
             }
         }
 
