@@ -29,8 +29,8 @@ namespace SOLNOTEC
         {
             this.output = TextWriter.Synchronized(output);
 
-            victron.onAdd = r => show("add", r);
-            victron.onUpdate = r => show("update", r);
+            victron.onAdd = device => show("add", device);
+            victron.onUpdate = device => show("update", device);
             victron.onStatus = v => print("status " + v + "  " + v.Model + "  MAC " + v.MAC + "  firmware " + v.FirmwareVersion);
             victron.onError = text => print("error " + text);
             victron.onInvalidIP = () => print("invalid address '" + victron.Address + "'");

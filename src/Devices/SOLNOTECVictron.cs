@@ -149,8 +149,8 @@ namespace SOLNOTEC.Devices
             onConsole = console;
             onConsole?.Invoke("==========  setConsole");
             if (polling != null) polling.onConsole = console;
-            foreach (SOLNOTECBaseDevice r in devices())
-                r.onConsole = console;
+            foreach (SOLNOTECBaseDevice device in devices())
+                device.onConsole = console;
         }
 
         /// <summary>
@@ -529,25 +529,25 @@ namespace SOLNOTEC.Devices
 
             // Devices created this poll, or all devices after a re-link cleared announced, go out
             // through onAdd and are left out of this poll's onUpdate.
-            List<SOLNOTECBaseDevice> added = devices().Where(r => !announced.Contains(r.ID)).ToList();
-            foreach (SOLNOTECBaseDevice r in added)
-                announced.Add(r.ID);
+            List<SOLNOTECBaseDevice> added = devices().Where(device => !announced.Contains(device.ID)).ToList();
+            foreach (SOLNOTECBaseDevice device in added)
+                announced.Add(device.ID);
 
             // Devices made unavailable by failed polls or Dispose become available again once
             // seen, and count as changed so the host hears of it.
-            foreach (SOLNOTECBaseDevice r in present)
+            foreach (SOLNOTECBaseDevice device in present)
             {
-                if (r.isAvailable) continue;
-                r.isAvailable = true;
-                if (!changed.Contains(r)) changed.Add(r);
+                if (device.isAvailable) continue;
+                device.isAvailable = true;
+                if (!changed.Contains(device)) changed.Add(device);
             }
             if (linkGeneration != generation) return false;
 
-            foreach (SOLNOTECBaseDevice r in added)
-                onAdd?.Invoke(r);
+            foreach (SOLNOTECBaseDevice device in added)
+                onAdd?.Invoke(device);
 
-            foreach (SOLNOTECBaseDevice r in changed.Distinct().Where(r => !added.Contains(r)))
-                onUpdate?.Invoke(r);
+            foreach (SOLNOTECBaseDevice device in changed.Distinct().Where(device => !added.Contains(device)))
+                onUpdate?.Invoke(device);
 
             // onStatus fires on every successful poll, whether or not anything changed.
             onStatus?.Invoke(this);
@@ -718,12 +718,12 @@ namespace SOLNOTEC.Devices
             // only while isLinked is true.
             onConsole?.Invoke("==========  Victron availability " + available);
 
-            foreach (SOLNOTECBaseDevice r in devices().ToList())
+            foreach (SOLNOTECBaseDevice device in devices().ToList())
             {
-                if (r.isAvailable == available) continue;
-                r.isAvailable = available;
+                if (device.isAvailable == available) continue;
+                device.isAvailable = available;
                 if (isLinked)
-                    onUpdate?.Invoke(r);
+                    onUpdate?.Invoke(device);
             }
         }
     }
